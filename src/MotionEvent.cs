@@ -1,0 +1,7 @@
+namespace PaymentService
+{
+    /// <summary>
+    /// Every subscribed handler is called in turn; a throwing handler stops the rest.
+    /// </summary>
+    public delegate void MotionEvent(object sender, MotionEventArgs eventArgs);
+}

@@ -1,0 +1,12 @@
+namespace PaymentService
+{
+    /// <summary>
+    /// Values are implicit, 0 to 2, so reordering changes any stored integer.
+    /// </summary>
+    public enum PlateRequestElements
+    {
+        LockStatus,
+        Command,
+        Param,
+    }
+}

@@ -1,0 +1,13 @@
+namespace PaymentService
+{
+    /// <summary>
+    /// Values are implicit, 0 to 3, so reordering changes any stored integer.
+    /// </summary>
+    public enum RequestElements
+    {
+        Command,
+        TransactionID,
+        Amount,
+        AdminAction
+    }
+}
