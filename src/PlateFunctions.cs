@@ -158,7 +158,7 @@ namespace PaymentService
                         // Only the first plate found is posted. If nothing is found, an empty
                         // string is posted.
                         IEnumerable<string> res = PollingService.Camera.gv.AnalyzeImage(FrameData.Frame);
-                        plate = res.FirstOrDefault();
+                        plate = res.FirstOrDefault() ?? "";
                     }
                     using (MemoryStream s = new MemoryStream())
                     {

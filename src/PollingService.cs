@@ -116,6 +116,9 @@ namespace PaymentService
                 Configuration = builder.Build();
 
                 IConfigurationSection PaymentSection = Configuration.GetSection("PaymentService");
+                // The server's base URL; when absent the coded default stays.
+                if (!string.IsNullOrWhiteSpace(PaymentSection["BaseUrl"]))
+                    PlateFunctions.BaseUrl = baseurl = PaymentSection["BaseUrl"];
                 // A TerminalID that is missing or cannot be parsed leaves the value that was
                 // already set.
                 if (int.TryParse(PaymentSection["TerminalID"], out int id))
