@@ -67,7 +67,7 @@ namespace PaymentService
                     return;
                 res = await response.Content.ReadAsStringAsync();
             }
-            catch (HttpRequestException e)
+            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException)
             {
                 PollingService.Write2Log("Failed to get response from server. Message: {0}", e.Message);
                 return;
@@ -95,7 +95,7 @@ namespace PaymentService
             {
                 (await client.PostAsync(url, content)).EnsureSuccessStatusCode();
             }
-            catch (HttpRequestException e)
+            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException)
             {
                 PollingService.Write2Log("Failed to post result of transaction {0}. Message: {1}", req.TransactionID, e.Message);
             }

@@ -51,7 +51,7 @@ namespace PaymentService
             {
                 response = await client.PostAsync(url, content);
             }
-            catch (HttpRequestException e)
+            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException)
             {
                 PollingService.Write2Log($"Failed to get response from server. Message: {e.Message}");
                 return;

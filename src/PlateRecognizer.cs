@@ -169,9 +169,10 @@ namespace PaymentService
         {
             AttemptedRecognitions++;
             List<string> plates = new List<string>();
-            // The file name keeps {0:D3}{1} as placeholders that are filled in later with
-            // string.Format. For example, 20240101-120000-000-FRAME.jpg.
-            string filename = Path.Combine(SaveLocation, string.Format("{0}.jpg", DateTime.Now.ToString("yyyyMMdd-HHmmss-{0:D3}{1}")));
+            // The file name keeps {0:D3}{1} as placeholders, quoted so that the culture's time
+            // separator does not replace the colon, and fills them in later with string.Format.
+            // For example, 20240101-120000-000-FRAME.jpg.
+            string filename = Path.Combine(SaveLocation, string.Format("{0}.jpg", DateTime.Now.ToString("yyyyMMdd-HHmmss-'{0:D3}{1}'")));
             int key = 0;
             if (SaveImages)
             {

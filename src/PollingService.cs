@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Timers;
 using Microsoft.Extensions.Configuration;
 
@@ -139,9 +140,8 @@ namespace PaymentService
                         Write2Log("Hit 1");
                         try
                         {
-                            // If the constructor throws, Camera stays null and the setting
-                            // assignments below throw a NullReferenceException out of the
-                            // constructor.
+                            // If the constructor throws, Camera stays null and the settings
+                            // below are skipped.
                             Camera = new PlateRecognizer(CameraSettings["URL"], CameraSettings["Username"], CameraSettings["Password"])
                             {
                                 Write2Log = Write2Log,
@@ -151,6 +151,7 @@ namespace PaymentService
                         catch (Exception E)
                         {
                             Write2Log(E.Message);
+                            return;
                         }
                         Write2Log("Hit 2");
                         if (bool.TryParse(CameraSettings["CameraUpsideDown"], out bool upsidedown))
@@ -323,8 +324,8 @@ namespace PaymentService
         }
 
         /// <summary>
-        /// Reports to the server whether the payment processor can accept transactions. Only
-        /// HttpRequestException is caught.
+        /// Reports to the server whether the payment processor can accept transactions. A failed
+        /// or timed-out request is logged.
         /// </summary>
         public async void OnPingTimerAsync(object sender, ElapsedEventArgs args)
         {
@@ -341,7 +342,7 @@ namespace PaymentService
             {
                 response = await PaymentRequest.client.PostAsync(url, content);
             }
-            catch (HttpRequestException e)
+            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException)
             {
                 Write2Log("Failed to get ping response from server. Message: {0}", e.Message);
                 return;

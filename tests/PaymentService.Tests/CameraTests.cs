@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -49,6 +50,12 @@ namespace PaymentService.Tests
         {
             var camera = Recognizer("http://127.0.0.1:1/none.jpg");
             camera.MinimumMotionTime = 0;
+            // Saved images are named the same under a culture whose time separator is not a colon.
+            camera.SaveImages = true;
+            var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            culture.DateTimeFormat.TimeSeparator = ".";
+            var previous = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = culture;
             var events = new List<string>();
             camera.OnMotionStart += (s, e) => events.Add("start");
             camera.OnMotionEnd += (s, e) => events.Add("end");
@@ -59,7 +66,10 @@ namespace PaymentService.Tests
             camera.ProcessFrame(Car, Car);
             Thread.Sleep(10);
             camera.ProcessFrame(Car, Car);
+            CultureInfo.CurrentCulture = previous;
             Assert.Equal(new[] { "start", "end", "AB12345" }, events);
+            Assert.Single(Directory.GetFiles(standIns.Dir, "*-000-FRAME.jpg"));
+            Assert.Single(Directory.GetFiles(standIns.Dir, "*-000 - AB12345.jpg"));
             string record = standIns.WaitFor(before, "LicensePlate=AB12345", "Frame=");
             using (var posted = new Bitmap(Path.Combine(standIns.Dir, record.Split('=')[4])))
                 Assert.Equal(new Size(192, 108), posted.Size);
@@ -132,6 +142,15 @@ namespace PaymentService.Tests
                 await PlateFunctions.ProcessRequest();
                 Assert.False(PlateFunctions.IsLocked);
                 Assert.DoesNotContain("OriginalFrame", standIns.WaitFor(before, "LicensePlate=AB12345"));
+
+                // A frame with no plate in it is posted with an empty plate.
+                camera.SetFocusArea("0,0,40,40");
+                before = standIns.Records().Length;
+                standIns.Queue("psLicensePlateRecognitionAdmin.php", "1;SNAPSHOT;1");
+                // Waited on, not awaited: a snapshot that posts nothing would go on on the
+                // camera's thread, which the Stop below then waits for.
+                PlateFunctions.ProcessRequest().Wait();
+                standIns.WaitFor(before, "LicensePlate= Frame=", "OriginalFrame=");
             }
             finally
             {

@@ -58,6 +58,11 @@ namespace PaymentService.Tests
                 standIns.WaitFor(0, "TransactionID=301 Status=1");
                 standIns.Service.OnPingTimerAsync(null, null);
                 standIns.WaitFor(0, "bankpingrequest.php type=PING terminal_id=7 status=1");
+                // A ping that the server does not answer in time is logged, and the service goes on.
+                standIns.PauseServer(true);
+                standIns.Service.OnPingTimerAsync(null, null);
+                PaymentRequest.client.CancelPendingRequests();
+                standIns.PauseServer(false);
                 // Lets the running tick end, so the stop finds the main timer idle.
                 Thread.Sleep(500);
             }
@@ -67,6 +72,7 @@ namespace PaymentService.Tests
             }
             standIns.Service.OnMaintenanceTimer(null, null);
             string log = StandIns.ReadLog(Common.Shared.CurrentFolder);
+            Assert.Contains("Failed to get ping response from server.", log);
             Assert.Contains("Service stopped.", log);
             Assert.Contains("No terminal connected, cannot process payments.", log);
         }

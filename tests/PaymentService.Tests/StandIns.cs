@@ -62,6 +62,12 @@ namespace PaymentService.Tests
         public void Queue(string endpoint, string line) =>
             client.PostAsync($"{Server}/queue/{endpoint}", new StringContent(line)).Result.EnsureSuccessStatusCode();
 
+        /// <summary>
+        /// Stops or resumes the server stand-in, so that it answers nothing meanwhile.
+        /// </summary>
+        public void PauseServer(bool pause) =>
+            Process.Start("kill", $"-{(pause ? "STOP" : "CONT")} {server.Id}").WaitForExit();
+
         public string[] Records() =>
             client.GetStringAsync(Server + "/records").Result.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
