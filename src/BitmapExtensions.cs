@@ -17,14 +17,17 @@ namespace PaymentService
 
         /// <summary>
         /// Converts to 24-bit RGB first when needed, because the bicubic filter is applied only to
-        /// 24-bit RGB input here. The returned bitmap is new.
+        /// 24-bit RGB input here. The returned bitmap is new; the converted copy is disposed.
         /// </summary>
         public static Bitmap Resize(this Bitmap image, int Width, int Height)
         {
             AForge.Imaging.Filters.ResizeBicubic filter = new AForge.Imaging.Filters.ResizeBicubic(Width, Height);
 
             Bitmap temp = image.PixelFormat == System.Drawing.Imaging.PixelFormat.Format24bppRgb ? image : image.ConvertTo24Bpp();
-            return filter.Apply(temp);
+            Bitmap resized = filter.Apply(temp);
+            if (temp != image)
+                temp.Dispose();
+            return resized;
         }
     }
 }

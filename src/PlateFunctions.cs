@@ -170,6 +170,8 @@ namespace PaymentService
                             await PostResponse(plate, s, origin);
                         }
                     }
+                    FrameData.Frame.Dispose();
+                    FrameData.OriginalFrame.Dispose();
                 }
                 catch (Exception e)
                 {
@@ -197,9 +199,10 @@ namespace PaymentService
             MemoryStream stream = new MemoryStream();
 
             if (args.Frame != null)
-                args.Frame.Resize((int)Math.Round(args.Frame.Width * 0.3), (int)Math.Round(args.Frame.Height * 0.3)).Save(stream, ImageFormat.Jpeg);
-            // The task is not awaited, so an exception from the post is not observed here.
-            PostResponse(plate, stream);
+                using (Bitmap small = args.Frame.Resize((int)Math.Round(args.Frame.Width * 0.3), (int)Math.Round(args.Frame.Height * 0.3)))
+                    small.Save(stream, ImageFormat.Jpeg);
+            // The task is not awaited; a failed post is logged when it ends.
+            PostResponse(plate, stream).ContinueWith(t => PollingService.Write2Log("Posting plate {0} failed: {1}", plate, t.Exception.InnerException.Message), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>

@@ -347,6 +347,7 @@ namespace PaymentService
                 Write2Log("Failed to get ping response from server. Message: {0}", e.Message);
                 return;
             }
+            response.Dispose();
 
         }
 
