@@ -105,11 +105,11 @@ namespace PaymentService
             int change = (int)Math.Round((detector.ProcessFrame(frame)) * 10000f, 0);
             if (ShowChange)
             {
-                int left = Console.CursorTop;
-                Console.SetCursorPosition(0, left);
+                int top = Console.CursorTop;
+                Console.SetCursorPosition(0, top);
                 Console.Write("Tolerance is {0} and change is {1}, fps = {2}, angle = {3}                                     ", Tolerance, change, (1.0 / TimePassed.TotalSeconds), Angle);
 
-                Console.SetCursorPosition(0, left);
+                Console.SetCursorPosition(0, top);
             }
             // Motion shorter than MinimumMotionTime never ends here, even when the change drops.
             // It stays InMotion until the change rises and falls again after that time, or until
@@ -184,13 +184,13 @@ namespace PaymentService
             {
                 if (plates.Count == 0)
                 {
-                    IEnumerable<string> res = gv.AnalyzeImage(image);
+                    IEnumerable<string> res = GoogleVision.AnalyzeImage(image);
                     plates.AddRange(res);
                 }
                 if (plates.Count == 0 && orgimage != null)
                 {
                     WasOriginal = true;
-                    IEnumerable<string> res = gv.AnalyzeImage(orgimage);
+                    IEnumerable<string> res = GoogleVision.AnalyzeImage(orgimage);
                     plates.AddRange(res);
                 }
             }

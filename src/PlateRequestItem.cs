@@ -6,7 +6,7 @@ namespace PaymentService
     /// </summary>
     public class PlateRequestItem
     {
-        public int TerminalId { get; }
+        public int TerminalID { get; }
 
         public int LockStatus { get; set; }
 
@@ -16,7 +16,7 @@ namespace PaymentService
 
         public PlateRequestItem(int terminalId)
         {
-            TerminalId = terminalId;
+            TerminalID = terminalId;
         }
 
         /// <summary>

@@ -34,7 +34,7 @@ namespace PaymentService
         static object LogLock = new object();
 
         //Logfile stuff
-        private static string LogileName { get; set; }
+        private static string LogFileName { get; set; }
         private static StreamWriter Log { get; set; }
 
         /// <summary>
@@ -96,9 +96,9 @@ namespace PaymentService
             string logfolder = Path.Combine(Common.Shared.CurrentFolder, "Logs");
             if (!Directory.Exists(logfolder))
                 Directory.CreateDirectory(logfolder);
-            LogileName = Path.Combine(logfolder, "PaymentService.log");
+            LogFileName = Path.Combine(logfolder, "PaymentService.log");
             // FileShare.Read lets the log be read while the service keeps it open for appending.
-            FileStream fs = new FileStream(LogileName, FileMode.Append, FileAccess.Write, FileShare.Read);
+            FileStream fs = new FileStream(LogFileName, FileMode.Append, FileAccess.Write, FileShare.Read);
             Log = new StreamWriter(fs);
             InitializeComponent();
             mainTimer = new System.Timers.Timer();
@@ -133,9 +133,9 @@ namespace PaymentService
                     {
                         Write2Log("Enable camera");
                         EnableCamera = true;
-                        logfolder = Path.Combine(Common.Shared.CurrentFolder, "Snapshots");
-                        if (!Directory.Exists(logfolder))
-                            Directory.CreateDirectory(logfolder);
+                        string snapshotfolder = Path.Combine(Common.Shared.CurrentFolder, "Snapshots");
+                        if (!Directory.Exists(snapshotfolder))
+                            Directory.CreateDirectory(snapshotfolder);
                         IConfigurationSection CameraSettings = PaymentSection.GetSection("CameraSettings");
                         Write2Log("Hit 1");
                         try
@@ -145,7 +145,7 @@ namespace PaymentService
                             Camera = new PlateRecognizer(CameraSettings["URL"], CameraSettings["Username"], CameraSettings["Password"])
                             {
                                 Write2Log = Write2Log,
-                                SaveLocation = logfolder
+                                SaveLocation = snapshotfolder
                             };
                         }
                         catch (Exception E)

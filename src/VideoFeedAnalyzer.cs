@@ -34,7 +34,7 @@ namespace PaymentService
         /// </summary>
         public bool Analyze { get; set; } = true;
 
-        public GoogleVision gv { get; set; } = new GoogleVision();
+        public GoogleVision GoogleVision { get; set; } = new GoogleVision();
 
         public string SaveLocation { get; set; }
 
