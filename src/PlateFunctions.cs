@@ -157,8 +157,7 @@ namespace PaymentService
                     {
                         // Only the first plate found is posted. If nothing is found, an empty
                         // string is posted.
-                        IEnumerable<string> res = PollingService.Camera.GoogleVision.AnalyzeImage(FrameData.Frame);
-                        plate = res.FirstOrDefault() ?? "";
+                        plate = PollingService.Camera.GoogleVision.AnalyzeImage(FrameData.Frame).FirstOrDefault() ?? "";
                     }
                     using (MemoryStream s = new MemoryStream())
                     {

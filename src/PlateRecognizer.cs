@@ -184,14 +184,12 @@ namespace PaymentService
             {
                 if (plates.Count == 0)
                 {
-                    IEnumerable<string> res = GoogleVision.AnalyzeImage(image);
-                    plates.AddRange(res);
+                    plates.AddRange(GoogleVision.AnalyzeImage(image));
                 }
                 if (plates.Count == 0 && orgimage != null)
                 {
                     WasOriginal = true;
-                    IEnumerable<string> res = GoogleVision.AnalyzeImage(orgimage);
-                    plates.AddRange(res);
+                    plates.AddRange(GoogleVision.AnalyzeImage(orgimage));
                 }
             }
             // Joins the plates with "-", for example "AB12-CD34". A repeated plate equal to the
@@ -209,11 +207,11 @@ namespace PaymentService
             {
                 if (WasOriginal)
                 {
-                    orgimage.Save(string.Format(filename, 0, " - " + sb.ToString()), System.Drawing.Imaging.ImageFormat.Jpeg);
+                    orgimage.Save(string.Format(filename, key, " - " + sb.ToString()), System.Drawing.Imaging.ImageFormat.Jpeg);
                 }
                 else
                 {
-                    image.Save(string.Format(filename, 0, " - " + sb.ToString()), System.Drawing.Imaging.ImageFormat.Jpeg);
+                    image.Save(string.Format(filename, key, " - " + sb.ToString()), System.Drawing.Imaging.ImageFormat.Jpeg);
                 }
             }
             if (plates.Count > 0)
